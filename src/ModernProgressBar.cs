@@ -1,0 +1,25 @@
+using System.Windows.Forms;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+
+namespace RenroTor.ModInstaller
+{
+    public class ModernProgressBar : ProgressBar
+    {
+        public ModernProgressBar()
+        {
+            SetStyle(ControlStyles.UserPaint, true);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Rectangle rec = e.ClipRectangle;
+            rec.Width = (int)(rec.Width * ((double)Value / Maximum)) - 4;
+            if (ProgressBarRenderer.IsSupported)
+            {
+                ProgressBarRenderer.DrawHorizontalBar(e.Graphics, e.ClipRectangle);
+            }
+            e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(0, 120, 215)), 2, 2, rec.Width, rec.Height - 4);
+        }
+    }
+}
