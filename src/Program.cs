@@ -125,7 +125,7 @@ namespace RenroTor.ModInstaller
                 using (WebClient client = new WebClient())
                 {
                     client.Headers.Add("User-Agent", "RenroTor Mod Installer/1.0");
-                    string jsonResponse = client.DownloadString(API_URL);
+                    string jsonResponse = client.DownloadString(Environment.GetEnvironmentVariable("MODPACK_API_URL") ?? API_URL);
                     downloadUrl = ExtractUrlFromJson(jsonResponse);
                 }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -21,12 +22,13 @@ namespace RenroTor.ModInstaller.Tests
     {
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-        readonly string workingFolder = Directory.GetCurrentDirectory();
+        readonly string workingFolder = Directory.GetCurrentDirectory(), path = Environment.GetEnvironmentVariable("PATH");
 
         public void Dispose()
         {
             Directory.SetCurrentDirectory(workingFolder);
             Environment.SetEnvironmentVariable("MODPACK_API_URL", null);
+            Environment.SetEnvironmentVariable("PATH", path);
             Directory.Delete(temp, true);
         }
 
@@ -56,12 +58,37 @@ namespace RenroTor.ModInstaller.Tests
             return port;
         }
 
+        static bool Listening(int port)
+        {
+            try { new TcpClient("127.0.0.1", port).Close(); return true; }
+            catch (SocketException) { return false; }
+        }
+
+        static readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
+
+        // One STA thread runs every message loop: Mono's Windows Forms posts the download's events to the thread that made its first control.
+        static ProgramTests()
+        {
+            BlockingCollection<Action> queue = ui; // not the static field, which waits for this constructor
+            var thread = new Thread(() => { foreach (Action work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(OnUiThread(() => new Control().Dispose()));
+        }
+
+        static bool OnUiThread(Action work)
+        {
+            var finished = new ManualResetEventSlim();
+            ui.Add(() => { work(); finished.Set(); });
+            return finished.Wait(30000);
+        }
+
         // Builds the form as Main does and runs its message loop, calling start once it is shown,
         // until done holds or the loop ends; closes each message box and returns their texts.
         static List<string> Run(Action start, Func<List<string>, bool> done)
         {
             var messages = new List<string>();
-            var thread = new Thread(() =>
+            Assert.True(OnUiThread(() =>
             {
                 Call("CreateForm");
                 var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -77,15 +104,22 @@ namespace RenroTor.ModInstaller.Tests
                 MainForm.Shown += (s, e) => { timer.Start(); start(); };
                 Application.Run(MainForm);
                 timer.Dispose();
-            });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(30000), "the message loop did not end");
+            }), "the message loop did not end");
             return messages;
         }
 
-        static bool Finished(List<string> messages) => Status == "Installation completed!" || Status == "Installation failed.";
+        // Clicks Install with the API at apiUrl and ApplicationData in the temporary folder; calls finished when the install has ended.
+        List<string> Install(string apiUrl, Action finished = null)
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", temp);
+            Environment.SetEnvironmentVariable("MODPACK_API_URL", apiUrl);
+            return Run(() => ((Button)Find(MainForm, "Install")).PerformClick(), messages =>
+            {
+                if (Status != "Installation completed!" && Status != "Installation failed.") return false;
+                finished?.Invoke();
+                return true;
+            });
+        }
 
         [Fact]
         public void StartBuildsTheWindow()
@@ -117,6 +151,74 @@ namespace RenroTor.ModInstaller.Tests
         public void CloseButtonEndsTheMessageLoop()
         {
             Run(() => ((Button)Find(MainForm.Controls[0], "×")).PerformClick(), messages => false);
+        }
+
+        [Fact]
+        public void InstallPutsTheModpackInPlaceAndShowsTheCompletionScreen()
+        {
+            string target = Directory.CreateDirectory(Path.Combine(temp, ".minecraft", "versions", "renrotor-1.21.1")).FullName;
+            File.WriteAllText(Path.Combine(target, "old.txt"), "from an earlier install");
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            int port = FreePort();
+            using (Process api = Process.Start(new ProcessStartInfo("python3", $"\"{Stubs}/modpack_api.py\" {port}") { UseShellExecute = false }))
+            {
+                try
+                {
+                    for (int i = 0; i < 100 && !Listening(port); i++) Thread.Sleep(50);
+                    List<Control> shown = null;
+                    Assert.Empty(Install($"http://127.0.0.1:{port}/api/modpack", () => shown = MainForm.Controls.Cast<Control>().Where(c => c.Visible).ToList()));
+                    Assert.Equal("Installation completed!", Status);
+                    Assert.Equal(File.ReadAllText($"{Stubs}/modpack/mods/sample-mod.txt"), File.ReadAllText(Path.Combine(target, "mods", "sample-mod.txt")));
+                    Assert.Equal(File.ReadAllText($"{Stubs}/modpack/config/sample.cfg"), File.ReadAllText(Path.Combine(target, "config", "sample.cfg")));
+                    Assert.False(File.Exists(Path.Combine(target, "old.txt")));
+                    Assert.DoesNotContain(shown, c => c.Text == "Install" || c == Bar);
+                    Assert.Contains(shown, c => c.Text == "Play TLauncher");
+                    Assert.Contains(shown, c => c is PictureBox);
+                }
+                finally { api.Kill(); }
+            }
+        }
+
+        [Theory]
+        [InlineData("nourl", "Installation error: ")] // InstallModpack's catch
+        [InlineData("missing", "Download error: ")]   // DownloadCompleted
+        [InlineData("notzip", "Extraction error: ")]  // ProcessInstallation's catch
+        public void FailedInstallSaysWhatFailed(string answer, string message)
+        {
+            int port = FreePort();
+            var answers = new Dictionary<string, string>
+            {
+                ["/api/nourl"] = "{}",
+                ["/api/missing"] = $"{{\"url\":\"http://127.0.0.1:{port}/missing.zip\"}}",
+                ["/api/notzip"] = $"{{\"url\":\"http://127.0.0.1:{port}/notzip.zip\"}}",
+                ["/notzip.zip"] = "not a zip",
+            };
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context = listener.GetContext();
+                        string body;
+                        context.Response.StatusCode = answers.TryGetValue(context.Request.Url.AbsolutePath, out body) ? 200 : 404;
+                        byte[] bytes = Encoding.UTF8.GetBytes(body ?? "");
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (Exception) { } // the listener was closed
+            }) { IsBackground = true }.Start();
+            try
+            {
+                Assert.StartsWith(message, Assert.Single(Install($"http://127.0.0.1:{port}/api/{answer}")));
+                Assert.Equal("Installation failed.", Status);
+                Assert.Equal(0, Bar.Value);
+            }
+            finally { listener.Close(); }
         }
 
         [Fact]
