@@ -94,12 +94,14 @@ namespace RenroTor.ModInstaller.Tests
                 var timer = new System.Windows.Forms.Timer { Interval = 50 };
                 timer.Tick += (s, e) =>
                 {
-                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != MainForm).ToList())
+                    List<Form> boxes = Application.OpenForms.Cast<Form>().Where(f => f != MainForm).ToList();
+                    foreach (Form box in boxes)
                     {
                         messages.Add((string)box.GetType().GetField("msgbox_text", Any).GetValue(box));
                         box.Close();
                     }
-                    if (done(messages)) MainForm.Close();
+                    // not from inside a message box's own loop: closing the form there leaves Mono's outer loop running
+                    if (boxes.Count == 0 && done(messages)) MainForm.Close();
                 };
                 MainForm.Shown += (s, e) => { timer.Start(); start(); };
                 Application.Run(MainForm);
@@ -126,7 +128,7 @@ namespace RenroTor.ModInstaller.Tests
         {
             Call("CreateForm");
             Control titleBar = MainForm.Controls[0];
-            Assert.Equal("RenroTor Mod Installer", Find(titleBar, "RenroTor Mod Installer").Text);
+            Assert.IsType<Label>(Find(titleBar, "RenroTor Mod Installer"));
             Assert.IsType<Button>(Find(titleBar, "×"));
             Assert.Equal("Ready to install...", Status);
             Assert.Contains(Bar, MainForm.Controls.Cast<Control>());
@@ -219,6 +221,30 @@ namespace RenroTor.ModInstaller.Tests
                 Assert.Equal(0, Bar.Value);
             }
             finally { listener.Close(); }
+        }
+
+        [Fact]
+        public void PlayStartsTheLauncherAfterFlushingDnsOrSaysItIsNotFound()
+        {
+            string folder = $"/Users/{Environment.UserName}/AppData/Roaming/.minecraft", launcher = folder + "/TLauncher.exe", started = Path.Combine(temp, "started");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(launcher, $"#!/bin/sh\necho \"$@\" > '{started}'\n");
+            Environment.SetEnvironmentVariable("PATH", Stubs + ":" + path);
+            Directory.SetCurrentDirectory(temp);
+            Action play = () => { Call("ShowCompletionScreen"); ((Button)Find(MainForm, "Play TLauncher")).PerformClick(); };
+            try
+            {
+                Process.Start("chmod", $"+x {launcher}").WaitForExit();
+                // no C:\Users in the working folder: nothing where the program looks
+                Assert.StartsWith("TLauncher not found at: C:\\Users", Assert.Single(Run(play, messages => messages.Count > 0)));
+                Assert.False(File.Exists(started));
+
+                Process.Start("ln", "-s /Users 'C:\\Users'").WaitForExit();
+                Assert.Empty(Run(play, messages => false)); // the program exits
+                for (int i = 0; i < 100 && !File.Exists(started); i++) Thread.Sleep(50);
+                Assert.True(File.Exists(started));
+            }
+            finally { File.Delete(launcher); }
         }
 
         [Fact]
