@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Builds and starts the installer under Xvfb with the stand-ins from stubs/: the modpack API (modpack_api.py),
+# ipconfig (ipconfig) and the game launcher (TLauncher.exe), laid where the program looks for it.
+set -euo pipefail
+root=$(cd "$(dirname "$0")" && pwd)
+port=${MODPACK_API_PORT:-8765}
+dotnet build "$root/src" >/dev/null
+python3 "$root/stubs/modpack_api.py" "$port" &
+api=$!
+trap 'kill $api' EXIT
+mkdir -p "/Users/$(id -un)/AppData/Roaming/.minecraft"
+cp "$root/stubs/TLauncher.exe" "/Users/$(id -un)/AppData/Roaming/.minecraft/"
+cd "$root/src/bin/Debug/net48"
+ln -sfn /Users 'C:\Users'
+PATH="$root/stubs:$PATH" MODPACK_API_URL="http://127.0.0.1:$port/api/modpack" xvfb-run -a mono ModInstaller.exe
