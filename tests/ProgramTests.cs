@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -39,15 +38,7 @@ namespace RenroTor.ModInstaller.Tests
         static ModernProgressBar Bar => (ModernProgressBar)Field("progressBar");
         static Control Find(Control parent, string text) => parent.Controls.Cast<Control>().First(c => c.Text == text);
 
-        static string Stubs
-        {
-            get
-            {
-                var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-                while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
-                return Path.Combine(dir.FullName, "stubs");
-            }
-        }
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
 
         static int FreePort()
         {
@@ -181,46 +172,19 @@ namespace RenroTor.ModInstaller.Tests
             }
         }
 
+        // The API's answer and the download are files here, which WebClient reads as it reads http.
         [Theory]
-        [InlineData("nourl", "Installation error: ")] // InstallModpack's catch
-        [InlineData("missing", "Download error: ")]   // DownloadCompleted
-        [InlineData("notzip", "Extraction error: ")]  // ProcessInstallation's catch
-        public void FailedInstallSaysWhatFailed(string answer, string message)
+        [InlineData(null, "Installation error: ")]         // no url: InstallModpack's catch
+        [InlineData("missing.zip", "Download error: ")]    // DownloadCompleted
+        [InlineData("notzip.zip", "Extraction error: ")]   // ProcessInstallation's catch
+        public void FailedInstallSaysWhatFailed(string zip, string message)
         {
-            int port = FreePort();
-            var answers = new Dictionary<string, string>
-            {
-                ["/api/nourl"] = "{}",
-                ["/api/missing"] = $"{{\"url\":\"http://127.0.0.1:{port}/missing.zip\"}}",
-                ["/api/notzip"] = $"{{\"url\":\"http://127.0.0.1:{port}/notzip.zip\"}}",
-                ["/notzip.zip"] = "not a zip",
-            };
-            var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                    {
-                        HttpListenerContext context = listener.GetContext();
-                        string body;
-                        context.Response.StatusCode = answers.TryGetValue(context.Request.Url.AbsolutePath, out body) ? 200 : 404;
-                        byte[] bytes = Encoding.UTF8.GetBytes(body ?? "");
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        context.Response.Close();
-                    }
-                }
-                catch (Exception) { } // the listener was closed
-            }) { IsBackground = true }.Start();
-            try
-            {
-                Assert.StartsWith(message, Assert.Single(Install($"http://127.0.0.1:{port}/api/{answer}")));
-                Assert.Equal("Installation failed.", Status);
-                Assert.Equal(0, Bar.Value);
-            }
-            finally { listener.Close(); }
+            string api = Path.Combine(temp, "api.json");
+            File.WriteAllText(api, zip == null ? "{}" : $"{{\"url\":\"{new Uri(Path.Combine(temp, zip))}\"}}");
+            File.WriteAllText(Path.Combine(temp, "notzip.zip"), "not a zip");
+            Assert.StartsWith(message, Assert.Single(Install(new Uri(api).ToString())));
+            Assert.Equal("Installation failed.", Status);
+            Assert.Equal(0, Bar.Value);
         }
 
         [Fact]
