@@ -8,8 +8,9 @@ dotnet build "$root/src" >/dev/null
 python3 "$root/stubs/modpack_api.py" "$port" &
 api=$!
 trap 'kill $api' EXIT
-mkdir -p "/Users/$(id -un)/AppData/Roaming/.minecraft"
-cp "$root/stubs/TLauncher.exe" "/Users/$(id -un)/AppData/Roaming/.minecraft/"
+launcher="/Users/$(id -un)/AppData/Roaming/.minecraft"
+mkdir -p "$launcher"
+cp "$root/stubs/TLauncher.exe" "$launcher/"
 cd "$root/src/bin/Debug/net48"
 ln -sfn /Users 'C:\Users'
 PATH="$root/stubs:$PATH" MODPACK_API_URL="http://127.0.0.1:$port/api/modpack" xvfb-run -a mono ModInstaller.exe

@@ -27,6 +27,7 @@ namespace RenroTor.ModInstaller.Tests
         {
             Directory.SetCurrentDirectory(workingFolder);
             Environment.SetEnvironmentVariable("MODPACK_API_URL", null);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             Environment.SetEnvironmentVariable("PATH", path);
             Directory.Delete(temp, true);
         }
@@ -53,6 +54,12 @@ namespace RenroTor.ModInstaller.Tests
         {
             try { new TcpClient("127.0.0.1", port).Close(); return true; }
             catch (SocketException) { return false; }
+        }
+
+        static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
+            return condition();
         }
 
         static readonly BlockingCollection<Action> ui = new BlockingCollection<Action>();
@@ -157,7 +164,7 @@ namespace RenroTor.ModInstaller.Tests
             {
                 try
                 {
-                    for (int i = 0; i < 100 && !Listening(port); i++) Thread.Sleep(50);
+                    WaitFor(() => Listening(port));
                     List<Control> shown = null;
                     Assert.Empty(Install($"http://127.0.0.1:{port}/api/modpack", () => shown = MainForm.Controls.Cast<Control>().Where(c => c.Visible).ToList()));
                     Assert.Equal("Installation completed!", Status);
@@ -205,8 +212,7 @@ namespace RenroTor.ModInstaller.Tests
 
                 Process.Start("ln", "-s /Users 'C:\\Users'").WaitForExit();
                 Assert.Empty(Run(play, messages => false)); // the program exits
-                for (int i = 0; i < 100 && !File.Exists(started); i++) Thread.Sleep(50);
-                Assert.True(File.Exists(started));
+                Assert.True(WaitFor(() => File.Exists(started)));
             }
             finally { File.Delete(launcher); }
         }
