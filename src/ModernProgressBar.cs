@@ -13,13 +13,16 @@ namespace RenroTor.ModInstaller
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            Rectangle rec = e.ClipRectangle;
+            Rectangle rec = ClientRectangle;
             rec.Width = (int)(rec.Width * ((double)Value / Maximum)) - 4;
             if (ProgressBarRenderer.IsSupported)
             {
-                ProgressBarRenderer.DrawHorizontalBar(e.Graphics, e.ClipRectangle);
+                ProgressBarRenderer.DrawHorizontalBar(e.Graphics, ClientRectangle);
             }
-            e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(0, 120, 215)), 2, 2, rec.Width, rec.Height - 4);
+            using (SolidBrush brush = new SolidBrush(Color.FromArgb(0, 120, 215)))
+            {
+                e.Graphics.FillRectangle(brush, 2, 2, rec.Width, rec.Height - 4);
+            }
         }
     }
 }
