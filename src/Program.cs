@@ -17,6 +17,7 @@ namespace RenroTor.ModInstaller
         private static Label statusLabel;
         private static Form form;
         private static Point lastPoint;
+        private static ModernButton installButton;
 
         [STAThread]
         public static void Main()
@@ -81,7 +82,7 @@ namespace RenroTor.ModInstaller
             progressBar.Location = new Point(50, 150);
             progressBar.BackColor = Color.FromArgb(35, 35, 35);
 
-            ModernButton installButton = new ModernButton();
+            installButton = new ModernButton();
             installButton.Text = "Install";
             installButton.Width = 150;
             installButton.Height = 40;
@@ -129,11 +130,11 @@ namespace RenroTor.ModInstaller
                     downloadUrl = ExtractUrlFromJson(jsonResponse);
                 }
 
-                if (Directory.Exists(minecraftPath))
+                if (Directory.Exists(minecraftPath + ".new"))
                 {
-                    Directory.Delete(minecraftPath, true);
+                    Directory.Delete(minecraftPath + ".new", true);
                 }
-                Directory.CreateDirectory(minecraftPath);
+                Directory.CreateDirectory(minecraftPath + ".new");
 
                 using (WebClient client = new WebClient())
                 {
@@ -152,6 +153,7 @@ namespace RenroTor.ModInstaller
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 statusLabel.Text = "Installation failed.";
                 progressBar.Value = 0;
+                installButton.Enabled = true;
             }
         }
 
@@ -187,7 +189,12 @@ namespace RenroTor.ModInstaller
 
                 statusLabel.Text = "Extracting files...";
 
-                ZipFile.ExtractToDirectory(tempFile, minecraftPath);
+                ZipFile.ExtractToDirectory(tempFile, minecraftPath + ".new");
+                if (Directory.Exists(minecraftPath))
+                {
+                    Directory.Delete(minecraftPath, true);
+                }
+                Directory.Move(minecraftPath + ".new", minecraftPath);
 
                 if (File.Exists(tempFile))
                 {
@@ -252,6 +259,7 @@ namespace RenroTor.ModInstaller
             MessageBox.Show(message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             statusLabel.Text = "Installation failed.";
             progressBar.Value = 0;
+            installButton.Enabled = true;
         }
 
         private static void PlayButton_Click(object sender, EventArgs e)
