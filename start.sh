@@ -8,9 +8,8 @@ dotnet build "$root/src" >/dev/null
 python3 "$root/stubs/modpack_api.py" "$port" &
 api=$!
 trap 'kill $api' EXIT
-launcher="/Users/$(id -un)/AppData/Roaming/.minecraft"
+launcher="${XDG_CONFIG_HOME:-$HOME/.config}/.minecraft" # ApplicationData under Mono
 mkdir -p "$launcher"
 cp "$root/stubs/TLauncher.exe" "$launcher/"
 cd "$root/src/bin/Debug/net48"
-ln -sfn /Users 'C:\Users'
 PATH="$root/stubs:$PATH" MODPACK_API_URL="http://127.0.0.1:$port/api/modpack" xvfb-run -a mono ModInstaller.exe

@@ -273,14 +273,14 @@ namespace RenroTor.ModInstaller
                 ipConfigProcess.StartInfo.CreateNoWindow = true;
                 ipConfigProcess.Start();
                 ipConfigProcess.WaitForExit();
+                ipConfigProcess.Dispose();
 
-                string userName = Environment.UserName;
-                string tLauncherPath = Path.Combine("C:\\Users", userName, "AppData", 
-                    "Roaming", ".minecraft", "TLauncher.exe");
+                string tLauncherPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    ".minecraft", "TLauncher.exe");
 
                 if (File.Exists(tLauncherPath))
                 {
-                    Process.Start(tLauncherPath);
+                    Process.Start(tLauncherPath)?.Dispose();
                     Application.Exit();
                 }
                 else

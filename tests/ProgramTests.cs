@@ -197,24 +197,19 @@ namespace RenroTor.ModInstaller.Tests
         [Fact]
         public void PlayStartsTheLauncherAfterFlushingDnsOrSaysItIsNotFound()
         {
-            string folder = $"/Users/{Environment.UserName}/AppData/Roaming/.minecraft", launcher = folder + "/TLauncher.exe", started = Path.Combine(temp, "started");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(launcher, $"#!/bin/sh\necho \"$@\" > '{started}'\n");
+            string launcher = Path.Combine(temp, ".minecraft", "TLauncher.exe"), started = Path.Combine(temp, "started");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", temp);
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + path);
-            Directory.SetCurrentDirectory(temp);
             Action play = () => { Call("ShowCompletionScreen"); ((Button)Find(MainForm, "Play TLauncher")).PerformClick(); };
-            try
-            {
-                Process.Start("chmod", $"+x {launcher}").WaitForExit();
-                // no C:\Users in the working folder: nothing where the program looks
-                Assert.StartsWith("TLauncher not found at: C:\\Users", Assert.Single(Run(play, messages => messages.Count > 0)));
-                Assert.False(File.Exists(started));
+            // no launcher in ApplicationData/.minecraft: nothing is started
+            Assert.Equal("TLauncher not found at: " + launcher, Assert.Single(Run(play, messages => messages.Count > 0)));
+            Assert.False(File.Exists(started));
 
-                Process.Start("ln", "-s /Users 'C:\\Users'").WaitForExit();
-                Assert.Empty(Run(play, messages => false)); // the program exits
-                Assert.True(WaitFor(() => File.Exists(started)));
-            }
-            finally { File.Delete(launcher); }
+            Directory.CreateDirectory(Path.GetDirectoryName(launcher));
+            File.WriteAllText(launcher, $"#!/bin/sh\necho \"$@\" > '{started}'\n");
+            Process.Start("chmod", $"+x {launcher}").WaitForExit();
+            Assert.Empty(Run(play, messages => false)); // the program exits
+            Assert.True(WaitFor(() => File.Exists(started)));
         }
 
         [Fact]
