@@ -55,7 +55,7 @@ namespace RenroTor.ModInstaller
             Button closeButton = new Button();
             closeButton.Text = "×";
             closeButton.Size = new Size(30, 30);
-            closeButton.Location = new Point(form.Width - 30, 0);
+            closeButton.Location = new Point(form.Width - closeButton.Width, 0);
             closeButton.FlatStyle = FlatStyle.Flat;
             closeButton.FlatAppearance.BorderSize = 0;
             closeButton.BackColor = Color.FromArgb(45, 45, 48);
@@ -86,7 +86,7 @@ namespace RenroTor.ModInstaller
             installButton.Text = "Install";
             installButton.Width = 150;
             installButton.Height = 40;
-            installButton.Location = new Point((form.Width - 150) / 2, 200);
+            installButton.Location = new Point((form.Width - installButton.Width) / 2, 200);
             installButton.Click += InstallButton_Click;
 
             form.Controls.AddRange(new Control[] { titleBar, statusLabel, progressBar, installButton });
@@ -247,7 +247,7 @@ namespace RenroTor.ModInstaller
             playButton.Text = "Play TLauncher";
             playButton.Width = 150;
             playButton.Height = 40;
-            playButton.Location = new Point((form.Width - 150) / 2, 200);
+            playButton.Location = new Point((form.Width - playButton.Width) / 2, 200);
             playButton.Click += PlayButton_Click;
 
             form.Controls.Add(playButton);
